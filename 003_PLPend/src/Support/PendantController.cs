@@ -265,6 +265,7 @@ namespace PLPend.Support
             {
                 // Each call creates a new PendCtl and replaces any earlier one.
                 mPenCtl = new PendCtl();
+                mPenCtl.StateReceived += UpdateConfiguration;
                 mPenCtl.Logger = mPenConfig.Logging ? mLog : null;
                 // A false return reports failure in the status with the error flag set. It does
                 // not throw.
