@@ -4,7 +4,7 @@ namespace ZennoRix.Devices
     /// Device types. The values are the type codes that a device reports (DiscoveryUART reads
     /// them from the reply); 0, the default, means no type.
     /// </summary>
-    public enum DevTypes : byte
+    public enum DevTypes
     {
         Unknown = 0,
         PLCM4x = 0x10,

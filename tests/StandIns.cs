@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZennoRix.Tests
+{
+    /// <summary> A fresh folder of FTDI stand-in devices, one SERIAL.rx file each. </summary>
+    class FtdiDevices
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "ftdi-" + Guid.NewGuid().ToString("N"));
+
+        public FtdiDevices(params string[] serials)
+        {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("FTD2XX_STANDIN_DIR", Folder);
+            foreach (string serial in serials)
+                File.WriteAllBytes(Path.Combine(Folder, serial + ".rx"), new byte[0]);
+        }
+
+        public void Send(string serial, params byte[] bytes)
+        {
+            using (var rx = new FileStream(Path.Combine(Folder, serial + ".rx"), FileMode.Append))
+                rx.Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary> A pendant state packet in PendState's layout. </summary>
+        public void SendState(string serial, int encoder, byte axis, byte pressed = 0, byte held = 0, byte knob = 0)
+        {
+            byte[] packet = new byte[8];
+            BitConverter.GetBytes(encoder).CopyTo(packet, 0);
+            packet[4] = axis; packet[5] = pressed; packet[6] = held; packet[7] = knob;
+            Send(serial, packet);
+        }
+
+        public byte[] Written(string serial)
+        {
+            string tx = Path.Combine(Folder, serial + ".tx");
+            return File.Exists(tx) ? File.ReadAllBytes(tx) : new byte[0];
+        }
+    }
+
+    static class Wait
+    {
+        public static void For(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.ElapsedMilliseconds < 3000)
+                Thread.Sleep(10);
+            Assert.True(condition());
+        }
+
+        public static string Repo()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+    }
+}
