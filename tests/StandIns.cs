@@ -63,3 +63,39 @@ namespace ZennoRix.Tests
         }
     }
 }
+
+namespace ZennoRix.Tests
+{
+    /// <summary> The host's four blocks, as the host allocates them, and what the plug-in writes there. </summary>
+    unsafe class HostBlocks
+    {
+        public readonly PLPend.NativeDevice* Device = (PLPend.NativeDevice*)Block(166368);
+        public readonly PLPend.NativeStatus* Status = (PLPend.NativeStatus*)Block(1162188);
+        public readonly PLPend.NativeConfig* Config = (PLPend.NativeConfig*)Block(16);
+        public readonly PLPend.NativeInput* Input = (PLPend.NativeInput*)Block(40);
+
+        static sbyte* Block(int size)
+        {
+            IntPtr block = Marshal.AllocHGlobal(size);
+            Marshal.Copy(new byte[size], 0, block, size);
+            return (sbyte*)block;
+        }
+
+        public string StatusText
+        {
+            get
+            {
+                var text = (ATL.StringData*)((sbyte*)Status + 1161996);
+                return text->Chars == null ? "" : new string(text->Chars, 0, text->Length);
+            }
+        }
+
+        public int ErrorBit { get { return ((sbyte*)Device)[166367] & 1; } }
+        public int JogOn { get { return ((int*)Config)[0]; } }
+        public int JogAxis { get { return ((int*)Config)[1]; } }
+        public double JogVelocity { get { return ((double*)Config)[1]; } }
+        public int Held { get { return ((int*)Input)[0]; } }
+        public int Releases(int bit) { return ((int*)Input)[1 + bit]; }
+        public int Knob { get { return ((int*)Input)[9]; } }
+    }
+}
