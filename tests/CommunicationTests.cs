@@ -41,6 +41,7 @@ namespace ZennoRix.Tests
                 Assert.Equal(new byte[] { 8, 9 }, comm.read());
 
                 peer.Send(new byte[] { 0xA5, 1 }, 2, from);
+                System.Threading.Thread.Sleep(50);
                 comm.flush();
                 peer.Send(new byte[] { 0x00, 1 }, 2, from);
                 Assert.Throws<CommInvalidAnswerException>(() => comm.read());
