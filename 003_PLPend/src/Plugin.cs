@@ -63,7 +63,6 @@ namespace PLPend
             AppState.Controller = null;
             if( _controller != null )
             {
-                _controller.Disconnect();
                 _controller.Dispose();
             }
         }
