@@ -44,6 +44,9 @@ namespace ZennoRix.Tests
 
             Assert.Equal(DevTypes.Unknown, new DevDescr("a thing of no known type").Type);
             Assert.Equal(DevTypes.Unknown, new DevDescr("PLCM-E3 (XYZ)").Type);
+            var pendant = new FTDIDevDescr(DevTypes.Unknown, new FlashVer(0x01000002u), "PEND0001", false);
+            Assert.Equal("", pendant.FullDescription);
+            Assert.Equal("", pendant.ToString());
         }
 
         [Fact]
@@ -59,6 +62,11 @@ namespace ZennoRix.Tests
             Assert.False(new DevDescr(DevTypes.TH1, DevMediaType.USB, v, 0x02123456u, false).Equals(
                 new DevDescr(DevTypes.TH1, DevMediaType.USB, v, 0x01123456u, false)));
             Assert.False(low.Equals(new DevDescr(DevTypes.TH1, DevMediaType.UART, v, 0x00123456u, false)));
+            var a = new DevDescr("THC2 1.0.0 (01123456)");
+            var b = new DevDescr("THC2 9.9.9 (00123456)");
+            Assert.True(a.Equals(b));
+            Assert.Equal(a.GetHashCode(), b.GetHashCode());
+            Assert.Single(new HashSet<DevDescr> { a, b });
 
             var list = new List<DevDescr> {
                 new DevDescr(DevTypes.TH1, DevMediaType.USB, v, 2u, false),

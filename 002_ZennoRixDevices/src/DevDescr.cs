@@ -310,8 +310,7 @@ namespace ZennoRix.Devices
                 type = "PLS1522";
 				break;
 			default:
-				// Unknown types give an empty description, so ToString on such an object throws
-				// when it takes the substring.
+				// Unknown types give an empty description.
 				return "";
 			}
 			switch (mediaType)
@@ -339,6 +338,8 @@ namespace ZennoRix.Devices
 		{
 			// Drops the "PL320." prefix and the comma after it, so a normal device shows as
 			// "type,media,version,serial" and only a bootloader device keeps the "PL320." prefix.
+			if (FullDescription == "")
+				return "";
 			string t = FullDescription.Substring("PL320.".Length + 1);
 			if(BLMode)
 				return "PL320" + "." + t;
@@ -387,10 +388,9 @@ namespace ZennoRix.Devices
 		///<summary>Returns a Hash code for the DevDescr object</summary>
 		public override int GetHashCode()
 		{
-			// The hash comes from the full description, which includes version and the serial
-			// string, while Equals ignores version and may mask the serial, so objects that
-			// compare equal can hash differently.
-			return FullDescription.GetHashCode();
+			// Hashes only what Equals compares: type, media type and the serial's low 24 bits,
+			// which equal objects always share.
+			return ((int)type * 31 + (int)mediaType) * 31 + (int)(serial & 0xFFFFFF);
 		}
 
 	}
