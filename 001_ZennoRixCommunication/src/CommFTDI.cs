@@ -150,6 +150,9 @@ namespace ZennoRix.Communication
             {
                 lock (locked_object)
                 {
+                    // A handle from an earlier open is released first, so it is neither lost nor
+                    // taken for this call's device.
+                    close();
                     // The terminator is appended to the string itself, so the ASCII copy below
                     // passes the driver a zero-terminated serial number.
                     serial_str = serial_str + '\0';
@@ -184,8 +187,7 @@ namespace ZennoRix.Communication
                         // line up with the fixed packet size.
                         flush();
                     }
-                    // Connection state follows the stored handle, not only this call's status, so
-                    // a handle kept from an earlier open still reports true.
+                    // Connection state follows the stored handle, which only this call can have set.
                     if (m_dwHandle != 0)
                     {
                         m_bConnected = true;
@@ -195,7 +197,7 @@ namespace ZennoRix.Communication
                     return false;
                 }
             }
-            catch (CommDiscoverException e)
+            catch (CommException e)
             {
                 close();
                 throw e;

@@ -79,6 +79,7 @@ namespace ZennoRix.Communication
                 catch
                 {
                 }
+                net_client = null;
             }
             // Set even when Close throws, so connected reports false after any close.
             opened = false;
@@ -153,13 +154,19 @@ namespace ZennoRix.Communication
                 if (iip.AddressFamily == AddressFamily.InterNetwork)
                 {
                     iface           = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    // Binding to each local IPv4 address with port 0 sends the broadcast out of
-                    // that interface from an ephemeral port, so every network segment gets one
-                    // copy.
-                    iface.Bind(new IPEndPoint(iip, 0));
-                    iface.EnableBroadcast   = true;
-                    iface.SendTo(l_packet, new IPEndPoint(IPAddress.Broadcast, a_port));
-                    iface.Close();
+                    try
+                    {
+                        // Binding to each local IPv4 address with port 0 sends the broadcast out of
+                        // that interface from an ephemeral port, so every network segment gets one
+                        // copy.
+                        iface.Bind(new IPEndPoint(iip, 0));
+                        iface.EnableBroadcast   = true;
+                        iface.SendTo(l_packet, new IPEndPoint(IPAddress.Broadcast, a_port));
+                    }
+                    finally
+                    {
+                        iface.Close();
+                    }
                 }
             }
         }
@@ -170,6 +177,8 @@ namespace ZennoRix.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] read()
         {
+            if (net_client == null)
+                throw new CommClosedException();
             try
             {
                 IPEndPoint  l_ipe       = null;
@@ -205,6 +214,8 @@ namespace ZennoRix.Communication
         {
             // Discards every datagram already queued and returns without waiting once Available
             // reaches zero.
+            if (net_client == null)
+                throw new CommClosedException();
             while (net_client.Available > 0)
             {
                 try
