@@ -44,6 +44,10 @@ namespace ZennoRix.Tests
 
             Assert.Equal(DevTypes.Unknown, new DevDescr("a thing of no known type").Type);
             Assert.Equal(DevTypes.Unknown, new DevDescr("PLCM-E3 (XYZ)").Type);
+            var cut = new DevDescr("THC2,00ABCDEF");
+            Assert.Equal(DevTypes.Unknown, cut.Type);
+            Assert.Equal("0.0.0", cut.VerStr);
+            Assert.Equal("", cut.ToString());
             var pendant = new FTDIDevDescr(DevTypes.Unknown, new FlashVer(0x01000002u), "PEND0001", false);
             Assert.Equal("", pendant.FullDescription);
             Assert.Equal("", pendant.ToString());

@@ -118,6 +118,7 @@ namespace ZennoRix.Devices
 			{
 				strDescr = aIdString;
 				mediaType = DevMediaType.Unknown;
+				version = new ZennoRix.Tools.FlashVer(0u);
 				// Picks the parser by format: a "PL320." prefix is the full description layout,
 				// any comma after the first character is the comma-separated field layout, and
 				// anything else is a single string with the serial in parentheses.

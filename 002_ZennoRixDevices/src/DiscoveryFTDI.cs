@@ -28,9 +28,8 @@ namespace ZennoRix.Devices
                     else
                         devtype = DevTypes.Unknown;
 
-                    // The version lives in a static field rather than a local, so concurrent
-                    // Search calls share it; each descriptor is built from whatever value is
-                    // current at construction.
+                    // The version lives in a static field rather than a local; the field is per
+                    // thread, so concurrent Search calls do not share it.
                     flashVer = ver;
 
                     //Create a device descriptor for it and add it to a list
@@ -43,6 +42,7 @@ namespace ZennoRix.Devices
             // An empty input array yields an empty list, never null.
             return li;
         }
+		[ThreadStatic]
 		static uint flashVer;
 	}
 }

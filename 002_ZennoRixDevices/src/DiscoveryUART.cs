@@ -136,6 +136,7 @@ namespace ZennoRix.Devices
                 WriteBytes(serialPort, array, out result);
                 if (result != DeviceIo.ReadStatus.Ok)
                 {
+                    DisposePort(serialPort);
                     return result2;
                 }
                 num++;
@@ -160,7 +161,7 @@ namespace ZennoRix.Devices
                 if (start != -1)
                 {
                     int num = text.IndexOf(LookupString(648), start + 8);
-                    int end = GetLineEnd(text, 0);
+                    int end = num + 1 + GetLineEnd(text, num + 1);
                     if (num != -1 && end != -1)
                     {
                         result2 = text.Substring(num + 1, end - (num + 1));
@@ -391,8 +392,8 @@ namespace ZennoRix.Devices
                     num2 = result;
                 }
 
-                // With v = 0, this returns the index of the first CR or LF, or -1 if there is
-                // neither.
+                // This returns how far the first CR or LF lies past v, or -1 - v if there is
+                // neither, so v plus the result is its index or -1.
                 return num2 - v;
             }
 
