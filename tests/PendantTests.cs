@@ -153,6 +153,7 @@ namespace ZennoRix.Tests
             profile.SetBool("Logging", true);
             profile.SetInt("Axis/Count", 4);
             profile.SetString("Axis/Name", "x");
+            profile.SetString("Axis/Label", "Fr\u00e4se");
             Assert.True(profile.Save());
 
             var loaded = new XmlProfile(path, "PLPend", true);
@@ -160,6 +161,7 @@ namespace ZennoRix.Tests
             Assert.True(loaded.GetBool("Logging", false));
             Assert.Equal(4, loaded.GetInt("Axis/Count", 0));
             Assert.Equal("x", loaded.GetStringOrEmpty("Axis/Name"));
+            Assert.Equal("Fr\u00e4se", loaded.GetStringOrEmpty("Axis/Label"));
             Assert.Equal(2.5, loaded.GetDouble("Axis/Step", 2.5));
             Assert.Equal(0, loaded.GetIntOrZero("Missing"));
             Assert.Null(loaded.FindNode("Axis//Name"));

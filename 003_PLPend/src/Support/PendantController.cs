@@ -108,7 +108,7 @@ namespace PLPend.Support
                 }
 
                 // compute the velocity in encoder units per second
-                TimeSpan _timed = DateTime.Now.Subtract( mRegTime );
+                TimeSpan _timed = pState.RecvTime.Subtract( mRegTime );
                 // Example: an encoder delta of 50 over 250 ms gives 200 units per second. Zero
                 // elapsed time yields infinity or NaN rather than an exception.
                 _njerk = ( pState.EncPos - mRegPos );
@@ -208,6 +208,7 @@ namespace PLPend.Support
                 // The error bit is only ever OR-ed in. Passing err false leaves a previously set
                 // flag unchanged.
                 NativeMethods.AssignString( (ATL.StringData*)_status, _str, _len );
+                Marshal.FreeHGlobal( (IntPtr)_str );
             }
             *((sbyte*)mPnP + 166367) |= (sbyte)( err ? 0x01 : 0x00 );
 

@@ -61,22 +61,26 @@ namespace PLPend.Support
         /// </summary>
         public bool Save()
         {
-            XmlTextWriter _wrt;
+            XmlTextWriter _wrt = null;
             bool _ok = true;
 
             try
             {
                 // Creates or overwrites the file at filePath. As in Load, only XmlException is
-                // caught.
-                _wrt = new XmlTextWriter(filePath, Encoding.ASCII);
+                // caught; the file is closed whatever is thrown.
+                _wrt = new XmlTextWriter(filePath, Encoding.UTF8);
                 _wrt.Formatting = Formatting.Indented;
                 document.WriteContentTo(_wrt);
-                _wrt.Close();
             }
             catch( XmlException x )
             {
                 MessageBox.Show("Warning - " + x.Message, "XMLNetProfile");
                 _ok = false;
+            }
+            finally
+            {
+                if( _wrt != null )
+                    _wrt.Close();
             }
 
             return _ok;
