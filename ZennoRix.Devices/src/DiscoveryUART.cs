@@ -32,7 +32,7 @@ namespace ZennoRix.Devices
         public static UARTDevDescr Search(DevFamily family, string a_port_name)
         {
             FlashVer flash_ver = new FlashVer(0u);
-            uint text_hex_file_size = 0;
+            uint serial = 0;
             byte dev_type = 0;
             bool is_loader = false;
             DeviceIo.ReadStatus err = DeviceIo.ReadStatus.Ok;
@@ -43,18 +43,18 @@ namespace ZennoRix.Devices
             bool is_id;
             bool is_ver;
 
-            resp1 = SendCommands(srVh86ike(), a_port_name, out err);
+            resp1 = SendCommands(ProbeCommands(), a_port_name, out err);
             if (resp1.Length > 0 && err == DeviceIo.ReadStatus.Ok)
             {
                 is_loader = true;
-                // At least four bytes are needed for the 32-bit size and for index 3.
+                // At least four bytes are needed for the 32-bit serial and for index 3.
                 if (resp1.Length > 3)
                 {
                     dev_type = resp1[3];
                     // The first four reply bytes are read in host byte order, so byte 3 is both
-                    // the device type and the top byte of the size on a little-endian host. For
-                    // example, 10 20 30 05 gives type 5 and size 0x05302010.
-                    text_hex_file_size = BitConverter.ToUInt32(resp1, 0);
+                    // the device type and the top byte of the serial on a little-endian host. For
+                    // example, 10 20 30 05 gives type 5 and serial 0x05302010.
+                    serial = BitConverter.ToUInt32(resp1, 0);
                 }
 
                 // Each exchange opens and closes the port itself.
@@ -78,7 +78,7 @@ namespace ZennoRix.Devices
                     // Reversing puts that byte at the top of the value, so 0A 0B 0C 0D gives
                     // 0x0A0B0C0D.
                     Array.Reverse(resp2);
-                    text_hex_file_size = BitConverter.ToUInt32(resp2, 0);
+                    serial = BitConverter.ToUInt32(resp2, 0);
                     flash_ver_str = ReadFlashVersion(a_port_name, out is_ver);
                     if (is_ver == true)
                     {
@@ -87,30 +87,30 @@ namespace ZennoRix.Devices
                 }
             }
 
-            UARTDevDescr uARTDevDescr = new UARTDevDescr((DevTypes)dev_type, DevMediaType.UART,
- flash_ver, text_hex_file_size, is_loader, a_port_name);
+            UARTDevDescr dev_descr = new UARTDevDescr((DevTypes)dev_type, DevMediaType.UART,
+ flash_ver, serial, is_loader, a_port_name);
             // A zero type means neither probe produced one, so there is no device to describe.
-            if (uARTDevDescr.Type == default(DevTypes))
+            if (dev_descr.Type == default(DevTypes))
             {
                 return null;
             }
             // A default family matches any device. UnsupportedDevice is returned whatever family
             // was asked for.
-            if (uARTDevDescr.Family == family || family == default(DevFamily) || uARTDevDescr.Type == DevTypes.UnsupportedDevice)
+            if (dev_descr.Family == family || family == default(DevFamily) || dev_descr.Type == DevTypes.UnsupportedDevice)
             {
-                return uARTDevDescr;
+                return dev_descr;
             }
             return null;
         }
 
         static private byte[] SendCommands(object cmd, string port_name, out DeviceIo.ReadStatus result)
         {
-            byte[] result2 = new byte[0];
+            byte[] reply = new byte[0];
             SerialPort serialPort = OpenPort(port_name, HighBaudRate, out result);
             // Only a busy port stops the probe here. Any other open result goes on to the writes.
             if (result == DeviceIo.ReadStatus.PortBusy)
             {
-                return result2;
+                return reply;
             }
 
             byte[] cmds = (byte[])cmd;
@@ -129,30 +129,30 @@ namespace ZennoRix.Devices
 
                 // Each command byte is sent in its own 8-byte frame. Byte 0 is 1, byte 3 is the
                 // command, byte 4 is 8, and the rest are zero.
-                byte[] array = new byte[8];
-                array[0] = 1;
-                array[3] = cmds[num];
-                array[4] = 8;
-                WriteBytes(serialPort, array, out result);
+                byte[] frame = new byte[8];
+                frame[0] = 1;
+                frame[3] = cmds[num];
+                frame[4] = 8;
+                WriteBytes(serialPort, frame, out result);
                 if (result != DeviceIo.ReadStatus.Ok)
                 {
                     DisposePort(serialPort);
-                    return result2;
+                    return reply;
                 }
                 num++;
             }
 
             // The reply is read only once, after all frames have been written.
             Thread.Sleep(150);
-            result2 = ReadBytes(serialPort, ProbeTimeout, out result);
+            reply = ReadBytes(serialPort, ProbeTimeout, out result);
             DisposePort(serialPort);
-            return result2;
+            return reply;
         }
 
         static private string ReadFlashVersion(string port_name, out bool found)
         {
             found = false;
-            string result2 = "";
+            string version = "";
             DeviceIo.ReadStatus result = DeviceIo.ReadStatus.Ok;
             string text = Query(port_name, LowBaudRate, ProbeTimeout, LookupString(614), out result);
             if (text.Length > 0 && result == DeviceIo.ReadStatus.Ok)
@@ -164,19 +164,19 @@ namespace ZennoRix.Devices
                     int end = num + 1 + GetLineEnd(text, num + 1);
                     if (num != -1 && end != -1)
                     {
-                        result2 = text.Substring(num + 1, end - (num + 1));
+                        version = text.Substring(num + 1, end - (num + 1));
                         found = true;
                     }
                 }
             }
 
-            return result2;
+            return version;
         }
 
         static private byte[] ReadDeviceId(string port_name, out bool found)
         {
             found = false;
-            byte[] result2 = new byte[0];
+            byte[] id = new byte[0];
             DeviceIo.ReadStatus result = DeviceIo.ReadStatus.Ok;
             // The reply to this first query is ignored. Only the second query's text is parsed.
             Query(port_name, LowBaudRate, ProbeTimeout, LookupString(654), out result);
@@ -189,16 +189,16 @@ namespace ZennoRix.Devices
                 if (num != -1 && text.Length >= num + 10)
                 {
                     byte[] array = HexStringToBytes(text.Substring(num + 2, 8));
-                    // Eight hex digits give exactly four bytes, which the 32-bit size needs.
+                    // Eight hex digits give exactly four bytes, which the 32-bit serial needs.
                     if (array.Length == 4)
                     {
-                        result2 = array;
+                        id = array;
                         found = true;
                     }
                 }
             }
 
-            return result2;
+            return id;
         }
 
         static private SerialPort OpenPort(string port_name, int baud_rate, out DeviceIo.ReadStatus result)
@@ -376,35 +376,35 @@ namespace ZennoRix.Devices
             return array;
         }
 
-        static private int GetLineEnd(string text, int v)
+        static private int GetLineEnd(string text, int start)
         {
-            int result = text.IndexOf('\r', v);
-            int num = text.IndexOf('\n', v);
-            int num2;
-            if (num != -1 && result != -1)
+            int cr = text.IndexOf('\r', start);
+            int lf = text.IndexOf('\n', start);
+            int nearest;
+            if (lf != -1 && cr != -1)
             {
-                if (num < result)
+                if (lf < cr)
                 {
-                    num2 = num;
+                    nearest = lf;
                 }
                 else
                 {
-                    num2 = result;
+                    nearest = cr;
                 }
 
-                // This returns how far the first CR or LF lies past v, or -1 - v if there is
-                // neither, so v plus the result is its index or -1.
-                return num2 - v;
+                // This returns how far the first CR or LF lies past start, or -1 - start if there
+                // is neither, so start plus the result is its index or -1.
+                return nearest - start;
             }
 
-            if (result == -1)
+            if (cr == -1)
             {
-                return num - v;
+                return lf - start;
             }
 
-            num2 = result;
+            nearest = cr;
 
-            return num2 - v;
+            return nearest - start;
         }
 
         static private string LookupString(int id)
