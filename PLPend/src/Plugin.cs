@@ -21,11 +21,11 @@ namespace PLPend
             AppState.ProfilePath = Path.GetFullPath( pName + ".xml" );
         }
 
-        public static void Init( NativeDevice* pPnP, NativeStatus* pNetB, NativeConfig* pPHand, NativeInput* pParser )
+        public static void Init( NativeDevice* pDevice, NativeStatus* pStatus, NativeConfig* pConfig, NativeInput* pInput )
         {
             try
             {
-                AppState.Controller = new PendantController( pPnP, pNetB, pPHand, pParser );
+                AppState.Controller = new PendantController( pDevice, pStatus, pConfig, pInput );
                 ShutdownHookStack.Instance.Register( ( s, e ) => Cleanup() );
             }
             catch( Exception e )

@@ -16,7 +16,7 @@ namespace PLPend.Support
 
         private void StartTracker( int pActive, double pVel, int pAxis )
         {
-            sbyte* _jog = (sbyte*)mPHand;
+            sbyte* _jog = (sbyte*)mConfig;
             *(int*)( _jog + 4 ) = pAxis;
             *(double*)( _jog + 8 ) = pVel;
             *(int*)_jog = pActive;
@@ -41,7 +41,7 @@ namespace PLPend.Support
             if( pEncPos != mRegPos )
             {
                 mMoveTime = _now;
-                if( mPenCmd >= 0 )
+                if( mAxis >= 0 )
                 {
                     StartTracker( 1, pVel );
                 }
@@ -56,7 +56,7 @@ namespace PLPend.Support
         {
             uint[] _masks = { mButtonSafety, mButtonHome, mButtonOrange, mButtonGreen,
                               mButtonBlue, mButtonYellow, mButtonReset, mButtonsCDA };
-            int* _buttons = (int*)mParser;
+            int* _buttons = (int*)mInput;
             _buttons[0] = ( _buttons[0] | pNew ) & ~pLeft;
             for( int i = 0; i < _masks.Length; i++ )
             {
@@ -69,7 +69,7 @@ namespace PLPend.Support
 
         private void SetLight( int pValue )
         {
-            *(int*)( (sbyte*)mParser + 36 ) = pValue;
+            *(int*)( (sbyte*)mInput + 36 ) = pValue;
         }
     }
 }

@@ -31,10 +31,10 @@ namespace PLPend.Support
         private static uint mButtonHome   = 2;
         private static uint mButtonSafety = 1;
 
-        private NativeDevice*   mPnP;          // pointer to native device data
-        private NativeStatus*   mNetB;         // pointer to native status data
-        private NativeConfig*   mPHand;        // pointer to native configuration data
-        private NativeInput*    mParser;       // pointer to native input data
+        private NativeDevice*   mDevice;       // pointer to native device data
+        private NativeStatus*   mStatus;       // pointer to native status data
+        private NativeConfig*   mConfig;       // pointer to native configuration data
+        private NativeInput*    mInput;        // pointer to native input data
         private PendCtl         mPenCtl;            // device manager
         private PendConfig      mPenConfig;         // device configuration parameters
         private ResourceManager mResManager;
@@ -49,7 +49,7 @@ namespace PLPend.Support
         private DateTime    mRegTime;
         private bool        mIsMoving;
         private uint        mMaxAxis;
-        private int         mPenCmd;
+        private int         mAxis;
         private bool        mIsConnected;
         private static int  mMoveDelay    = 200;
         private static int  mMaxIdle      = 1000;
@@ -77,8 +77,8 @@ namespace PLPend.Support
                 int _butdown = (int)pState.ButPressed & mButtonPer;
                 int _butup;
                 int _released;
-                int _butfirst;
-                double _time, _njerk;
+                int _butprev;
+                double _vel, _delta;
    
                 // compute bits that have been released
                 mButtonPer = _butdown;
@@ -90,12 +90,12 @@ namespace PLPend.Support
                 mButtonPer |= _butup;
 
                 // now get the buttons that changed 
-                _butfirst = mButtons;
+                _butprev = mButtons;
                 uint _active = pState.ButActive;
                 // Edges against the previous call. Example: previous 0b0011 and now 0b0110 give
                 // _new = 0b0100 and _left = 0b0001.
-                int _new = (~_butfirst & (int)_active);
-                int _left = (int)~_active & _butfirst;
+                int _new = (~_butprev & (int)_active);
+                int _left = (int)~_active & _butprev;
                 mButtons = (int)_active;    
                 
                 // find the active axis
@@ -108,25 +108,25 @@ namespace PLPend.Support
                 }
 
                 // compute the velocity in encoder units per second
-                TimeSpan _timed = pState.RecvTime.Subtract( mRegTime );
+                TimeSpan _elapsed = pState.RecvTime.Subtract( mRegTime );
                 // Example: an encoder delta of 50 over 250 ms gives 200 units per second. Zero
                 // elapsed time yields infinity or NaN rather than an exception.
-                _njerk = ( pState.EncPos - mRegPos );
-                _time = _njerk / _timed.TotalMilliseconds * 1000;
+                _delta = ( pState.EncPos - mRegPos );
+                _vel = _delta / _elapsed.TotalMilliseconds * 1000;
                 
                 // on axis change the move has to be restarted
-                if( _newax != mPenCmd )
+                if( _newax != mAxis )
                 {
                     // This also fires when switching to or from -1.
                     ResendCommand();
                 }
-                mPenCmd = _newax;
+                mAxis = _newax;
 
                 HandleButtons( _released, _new, _left );
 
                 SetLight( (int)pState.FRO );
                 // update the tracker
-                UpdatePendant( pState.EncPos, _time );
+                UpdatePendant( pState.EncPos, _vel );
             }
             // Updated even while no configuration is applied, so that the first velocity after
             // ApplyConfig uses a recent baseline.
@@ -134,13 +134,13 @@ namespace PLPend.Support
             mRegPos = pState.EncPos;
         }
 
-        private void ChangeAxis( int pNewPen )
+        private void ChangeAxis( int pNewAxis )
         {
-            if( pNewPen != mPenCmd )
+            if( pNewAxis != mAxis )
             {
                 ResendCommand();
             }
-            mPenCmd = pNewPen;
+            mAxis = pNewAxis;
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace PLPend.Support
         {
             // The string and flags are written at fixed byte offsets into the native structures.
             // These offsets must match the native layout.
-            void* _status = (sbyte*)mNetB + 1161996;
+            void* _status = (sbyte*)mStatus + 1161996;
             if( _status != null )
             {
                 sbyte* _str = (sbyte*)Marshal.StringToHGlobalAnsi( theMsg ).ToPointer();
@@ -210,14 +210,14 @@ namespace PLPend.Support
                 NativeMethods.AssignString( (ATL.StringData*)_status, _str, _len );
                 Marshal.FreeHGlobal( (IntPtr)_str );
             }
-            *((sbyte*)mPnP + 166367) |= (sbyte)( err ? 0x01 : 0x00 );
+            *((sbyte*)mDevice + 166367) |= (sbyte)( err ? 0x01 : 0x00 );
 
-            *( (sbyte*)mNetB + 1162184 ) = 0;
+            *( (sbyte*)mStatus + 1162184 ) = 0;
         }
 
         private void StartTracker( int pActive, double pVel )
         {
-            StartTracker( pActive, pVel, mPenCmd );
+            StartTracker( pActive, pVel, mAxis );
         }
 
         private sbyte* TrMarshalString( string pStr )
@@ -229,14 +229,14 @@ namespace PLPend.Support
         /// <summary>
         /// Constructor stores the native instances used for reporting the status.
         /// </summary>
-        public PendantController( NativeDevice* pPnP, NativeStatus* pNetB, NativeConfig* pPHand, NativeInput* pParser )
+        public PendantController( NativeDevice* pDevice, NativeStatus* pStatus, NativeConfig* pConfig, NativeInput* pInput )
         {
             // The native pointers are stored, not copied, so they must stay valid for the lifetime
             // of this object.
-            mPnP = pPnP;
-            mNetB = pNetB;
-            mPHand = pPHand;
-            mParser = pParser;
+            mDevice = pDevice;
+            mStatus = pStatus;
+            mConfig = pConfig;
+            mInput = pInput;
             
             // mPenConfig stays null until ApplyConfig is called. Connect reads mPenConfig.Logging,
             // so ApplyConfig must come first.
@@ -275,11 +275,11 @@ namespace PLPend.Support
                    reportStatus( mResManager.GetString( "statInitFail" ), true );
                 }
             }
-            catch( EMediaException tf )
+            catch( EMediaException e )
             {
                 // Only EMediaException is caught here. Other exceptions propagate.
                 mPenCtl.Disconnect();   // jump off
-                reportStatus( mResManager.GetString( "statInitFail" ) + ": " + trError( tf ), true );
+                reportStatus( mResManager.GetString( "statInitFail" ) + ": " + trError( e ), true );
             }
         }
 
