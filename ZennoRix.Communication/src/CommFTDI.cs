@@ -262,7 +262,7 @@ namespace ZennoRix.Communication
                     }
                 }
                 // A partial write counts as a failure, the same as a driver error.
-                if ((uint)dwBytesWritten != a_packet.Length)
+                if (dwBytesWritten != a_packet.Length)
                 {
                     throw new CommException(String.Format(Messages(90), enumStatus));
                 }
@@ -281,8 +281,7 @@ namespace ZennoRix.Communication
             // The size is stored, so later calls to the parameterless read() keep expecting
             // packets of this length.
             m_dwLastPacketSize = aSize;
-            byte[] btRet = read();
-            return btRet;
+            return read();
         }
 
         public byte[] read()
@@ -305,7 +304,7 @@ namespace ZennoRix.Communication
             dwBytesRead = 0;
             lock (locked_object)
             {
-                status = FT_Read(m_dwHandle, m_pPacketArray, (uint)m_dwLastPacketSize,
+                status = FT_Read(m_dwHandle, m_pPacketArray, m_dwLastPacketSize,
                     ref dwBytesRead);
             }
             // A read error or a short count raises an exception and returns no data. Unlike send,

@@ -33,8 +33,7 @@ namespace ZennoRix.Devices
                     flashVer = ver;
 
                     //Create a device descriptor for it and add it to a list
-                    var h = new FTDIDevDescr(devtype, new FlashVer(flashVer), dev, false);
-                    li.Add(h);
+                    li.Add(new FTDIDevDescr(devtype, new FlashVer(flashVer), dev, false));
 
                 }
 				catch { }

@@ -190,10 +190,7 @@ namespace PLPend.Support
         /// </summary>
         public void SetBool( string pNames, bool pValue )
         {
-            bool _val = pValue;
-            string _valStr = _val.ToString();
-
-            WriteNodeValue( pNames, _valStr );
+            WriteNodeValue( pNames, pValue.ToString() );
         }
 
         /// <summary>
@@ -201,10 +198,7 @@ namespace PLPend.Support
         /// </summary>
         public void SetInt( string pNames, int pValue )
         {
-            int _val = pValue;
-            string _valStr = _val.ToString();
-
-            WriteNodeValue( pNames, _valStr );
+            WriteNodeValue( pNames, pValue.ToString() );
         }
 
         /// <summary>
@@ -212,10 +206,7 @@ namespace PLPend.Support
         /// </summary>
         public void SetDouble( string pNames, double pValue )
         {
-            double _val = pValue;
-            string _valStr = _val.ToString();
-
-            WriteNodeValue( pNames, _valStr );
+            WriteNodeValue( pNames, pValue.ToString() );
         }
 
         /// <summary>
