@@ -20,7 +20,7 @@ namespace PLPend.Support
       [System.Security.SecuritySafeCritical]
       internal void Register( EventHandler method )
       {
-         bool _bln = false;
+         bool _lockTaken = false;
 
          // Constrained execution regions make the finally block that releases the lock run even
          // under resource pressure.
@@ -28,9 +28,9 @@ namespace PLPend.Support
          try
          {
             RuntimeHelpers.PrepareConstrainedRegions();
-            // _bln becomes true only if the lock was actually taken, so the finally block exits
-            // only in that case.
-            Monitor.Enter( synchLock, ref _bln );
+            // _lockTaken becomes true only if the lock was actually taken, so the finally block
+            // exits only in that case.
+            Monitor.Enter( synchLock, ref _lockTaken );
             // Prepares the handler ahead of time so that running it during shutdown does not need
             // to compile it.
             RuntimeHelpers.PrepareDelegate( method );
@@ -39,7 +39,7 @@ namespace PLPend.Support
          }
          finally
          {
-            if ( _bln )
+            if ( _lockTaken )
             {
                Monitor.Exit( synchLock );
             }
@@ -67,13 +67,13 @@ namespace PLPend.Support
       [PrePrepareMethod]
       private void MyDomainUnload( object sender, EventArgs e )
       {
-         bool _bln = false;
+         bool _lockTaken = false;
 
          RuntimeHelpers.PrepareConstrainedRegions();
          try
          {
             RuntimeHelpers.PrepareConstrainedRegions();
-            Monitor.Enter( synchLock, ref _bln );
+            Monitor.Enter( synchLock, ref _lockTaken );
             IEnumerator enumerator = GetEnumerator();
             // Stack enumeration yields the most recent registration first, so handlers run in
             // reverse order of registration. Handlers are not popped. An exception from one
@@ -85,7 +85,7 @@ namespace PLPend.Support
          }
          finally
          {
-            if ( _bln )
+            if ( _lockTaken )
             {
                Monitor.Exit( synchLock );
             }
